@@ -11,7 +11,6 @@ namespace RimWorld
     {
         private const int ExtractionTicks = 30000;
         private const int GenesPerPack = 3;
-        private const int RegrowthTicks = 600000;
 
         private int ticksRemaining;
         private Pawn containedPawn;
@@ -64,7 +63,7 @@ namespace RimWorld
                 genepack.Initialize(genes);
                 GenSpawn.Spawn(genepack, Map);
             }
-            GeneUtility.ExtractXenogerm(pawn, RegrowthTicks);
+            GeneUtility.ExtractXenogerm(pawn, GeneUtility.BaseRegrowthTicks);
             containedPawn = null;
         }
     }
@@ -89,7 +88,7 @@ namespace RimWorld
 
     public static class GeneUtility
     {
-        private const int BaseRegrowthTicks = 600000;
+        internal const int BaseRegrowthTicks = 600000;
         private const int BaseLossShockTicks = 60000;
 
         /// <summary>
