@@ -51,23 +51,11 @@ namespace GeneLabRebalance.Example
                         break;
                     case "slider" when words.Length == 3 && int.TryParse(words[1], out int slider) && float.TryParse(words[2], out float value):
                         Listing_Standard.QueuedSliders[slider] = value;
-                        TakeInput(mod);
-                        if (Listing_Standard.QueuedSliders.Remove(slider))
-                        {
-                            Console.WriteLine($"no slider {slider}");
-                            break;
-                        }
-                        DrawSettings(mod);
+                        TakeInput(mod, () => Listing_Standard.QueuedSliders.Remove(slider), $"slider {slider}");
                         break;
                     case "toggle" when words.Length == 2 && int.TryParse(words[1], out int checkbox):
                         Listing_Standard.QueuedToggles.Add(checkbox);
-                        TakeInput(mod);
-                        if (Listing_Standard.QueuedToggles.Remove(checkbox))
-                        {
-                            Console.WriteLine($"no checkbox {checkbox}");
-                            break;
-                        }
-                        DrawSettings(mod);
+                        TakeInput(mod, () => Listing_Standard.QueuedToggles.Remove(checkbox), $"checkbox {checkbox}");
                         break;
                     case "close":
                         mod.WriteSettings();
@@ -126,14 +114,21 @@ namespace GeneLabRebalance.Example
 
         /// <summary>
         /// The page takes queued input while it is drawn, and its labels come before the controls,
-        /// so, as on the game's next frame, it is drawn once unseen before it is shown.
+        /// so, as on the game's next frame, it is drawn once unseen before it is shown. Input left in
+        /// the queue means the page has no such control.
         /// </summary>
-        private static void TakeInput(GLR_Mod mod)
+        private static void TakeInput(GLR_Mod mod, Func<bool> removeLeftover, string control)
         {
             TextWriter console = Console.Out;
             Console.SetOut(TextWriter.Null);
             mod.DoSettingsWindowContents(new Rect(0f, 0f, 600f, 800f));
             Console.SetOut(console);
+            if (removeLeftover())
+            {
+                Console.WriteLine("no " + control);
+                return;
+            }
+            DrawSettings(mod);
         }
 
         /// <summary>A trailing ! makes an archite gene, a trailing ~ an inactive one; one name is one def.</summary>
