@@ -31,9 +31,7 @@ namespace GeneLabRebalance.Example
             Building_GeneExtractor extractor = new Building_GeneExtractor { def = DefDatabase<ThingDef>.GetNamed("GeneExtractor") };
             GenSpawn.Spawn(extractor, map);
             GLR_GeneExtractorExtension extension = extractor.def.GetModExtension<GLR_GeneExtractorExtension>();
-            Console.WriteLine(extension == null
-                ? "GeneExtractor: no extension"
-                : $"GeneExtractor: extension with speed factor {extension.extractionSpeedFactor}, regrowth factor {extension.regrowthDurationFactor}, regrowth ticks {extension.regrowthDurationTicks}, loss shock ticks {extension.lossShockTicks}, prioritize unowned {extension.prioritizeUnownedGenes}");
+            Console.WriteLine("GeneExtractor: " + (extension == null ? "no extension" : $"extension, prioritize unowned {extension.prioritizeUnownedGenes}"));
 
             GLR_Mod mod = new GLR_Mod(content);
             Pawn pawn = null;
@@ -109,7 +107,7 @@ namespace GeneLabRebalance.Example
         private static void DrawSettings(GLR_Mod mod)
         {
             Console.WriteLine(mod.SettingsCategory());
-            mod.DoSettingsWindowContents(new Rect(0f, 0f, 600f, 800f));
+            mod.DoSettingsWindowContents(new Rect());
         }
 
         /// <summary>
@@ -121,7 +119,7 @@ namespace GeneLabRebalance.Example
         {
             TextWriter console = Console.Out;
             Console.SetOut(TextWriter.Null);
-            mod.DoSettingsWindowContents(new Rect(0f, 0f, 600f, 800f));
+            mod.DoSettingsWindowContents(new Rect());
             Console.SetOut(console);
             if (removeLeftover())
             {

@@ -3,17 +3,9 @@ using System;
 
 namespace UnityEngine
 {
+    /// <summary>No window here, so the rectangle holds nothing.</summary>
     public struct Rect
     {
-        public float x, y, width, height;
-
-        public Rect(float x, float y, float width, float height)
-        {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
-        }
     }
 
     public static class Mathf

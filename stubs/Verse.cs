@@ -89,10 +89,6 @@ namespace Verse
             defs.LoadXml(GameDefs);
             foreach (XmlElement operation in XmlFiles(content, "Patches"))
             {
-                if (operation.GetAttribute("Class") != "PatchOperationAddModExtension")
-                {
-                    throw new NotSupportedException("Patch operation " + operation.GetAttribute("Class"));
-                }
                 foreach (XmlElement target in defs.SelectNodes(operation["xpath"].InnerText))
                 {
                     XmlElement extensions = target["modExtensions"] ?? (XmlElement)target.AppendChild(defs.CreateElement("modExtensions"));
@@ -116,12 +112,7 @@ namespace Verse
         /// <summary>The child elements of the root of every XML file in the mod's folder.</summary>
         private static IEnumerable<XmlElement> XmlFiles(ModContentPack content, string folder)
         {
-            string path = Path.Combine(content.RootDir, folder);
-            if (!Directory.Exists(path))
-            {
-                return Enumerable.Empty<XmlElement>();
-            }
-            return Directory.GetFiles(path, "*.xml").OrderBy(file => file).SelectMany(file =>
+            return Directory.GetFiles(Path.Combine(content.RootDir, folder), "*.xml").OrderBy(file => file).SelectMany(file =>
             {
                 XmlDocument document = new XmlDocument();
                 document.Load(file);
