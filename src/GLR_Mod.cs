@@ -50,16 +50,12 @@ namespace GeneLabRebalance
             listingStandard.Label("GLR_RegrowthDurationMultiplier".Translate(Settings.regrowthDurationMultiplier.ToString("0%")));
             Settings.regrowthDurationMultiplier = listingStandard.Slider(Settings.regrowthDurationMultiplier, 0.25f, 1.5f);
 
-            bool prioritize = Settings.prioritizeUnownedGenes;
             listingStandard.CheckboxLabeled(
                 "GLR_PrioritizeUnownedGenes".Translate(),
-                ref prioritize,
+                ref Settings.prioritizeUnownedGenes,
                 "GLR_PrioritizeUnownedGenesDesc".Translate());
-            Settings.prioritizeUnownedGenes = prioritize;
 
-            bool debug = Settings.debugLogging;
-            listingStandard.CheckboxLabeled("GLR_DebugLogging".Translate(), ref debug);
-            Settings.debugLogging = debug;
+            listingStandard.CheckboxLabeled("GLR_DebugLogging".Translate(), ref Settings.debugLogging);
 
             // Clamps once more so the stored values stay inside the ranges after the edits above.
             Settings.Normalize();
